@@ -631,7 +631,7 @@ namespace OBVEVIK
 			
                         if(SetupDiGetDeviceInterfaceDetail(hardwareDeviceInfo, ref deviceInterfaceData, ptrDeviceInterfaceDetailData, iBytes, ref requiredSize, IntPtr.Zero))
                         {
-                            IntPtr ptrAddr = (IntPtr)((Int32)ptrDeviceInterfaceDetailData + 4);
+                            IntPtr ptrAddr = (IntPtr)((Int64)ptrDeviceInterfaceDetailData + 4);
                             deviceList[index++] = Marshal.PtrToStringAuto(ptrAddr);
                         }
                         Marshal.FreeHGlobal(ptrDeviceInterfaceDetailData);
