@@ -100,6 +100,7 @@ namespace OBVEVIK
 					if(adrs >= DataFlashSize)
 					{
 						richTextBox1.AppendText("\nファイルシステムが壊れています");
+						Obvevik.Close();
 						return;
 					}
 				}
@@ -714,6 +715,7 @@ namespace OBVEVIK
 					Obvevik.SpiWR(0, 1, 0, WBuf, RBuf);
 					ProtectAll();
 				}
+				Obvevik.Close();
 			}
 		}
 
