@@ -104,6 +104,10 @@ namespace OBVEVIK
 			InitializeComponent();
 			this.MouseWheel += new MouseEventHandler(MouseWheelHandler);
 		}
+		public FreqResponseGraphForm(MainForm mf) : this()
+		{
+			mainf = mf;
+		}
 		protected void MouseWheelHandler(object sender, MouseEventArgs e)
 		{
 			if (e.Delta > 0) menuExpand();

@@ -178,7 +178,7 @@ namespace OBVEVIK
 			if (cal.Count == 0)
 				return;
 
-			int i = 1;
+			int i = 0;
 			double prefreq = ((FreqResponseGraphData)cal[0]).freq;
 			for (int n = nsweep; n > 1; )
 			for (; i < cal.Count; i++)
@@ -187,6 +187,7 @@ namespace OBVEVIK
 				if (prefreq > freq)
 				{
 					n--;
+					prefreq = freq;
 					break;
 				}
 				prefreq = freq;
