@@ -5,7 +5,6 @@ namespace OBVEVIK
 {
     public class MainForm : Form
     {
-        private System.ComponentModel.IContainer components = null;
         private System.Windows.Forms.MenuStrip menuStrip1;
         private System.Windows.Forms.ToolStripMenuItem menu_window;
         private System.Windows.Forms.ToolStripMenuItem menu_demod;
@@ -187,17 +186,6 @@ namespace OBVEVIK
             this.ResumeLayout(false);
             this.PerformLayout();
 
-        }
-
-        /////////////////////////////////////////////////////////////////////////////////
-        protected override void Dispose(bool disposing)
-        {
-            if ((disposing) && (components != null))
-            {
-                components.Dispose();
-            }
-
-            base.Dispose(disposing);
         }
     }
 }

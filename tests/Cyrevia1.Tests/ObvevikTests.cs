@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -46,7 +45,7 @@ namespace OBVEVIK.Tests
         [Fact]
         public void OpenRefusedWhileAnotherThreadHoldsBoard()
         {
-            var m = (Mutex)typeof(Obvevik).GetField("mutex_obvevik", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var m = Ui.Board;
             var held = new ManualResetEvent(false);
             var done = new ManualResetEvent(false);
             var t = new Thread(() => { m.WaitOne(); held.Set(); done.WaitOne(); m.ReleaseMutex(); });

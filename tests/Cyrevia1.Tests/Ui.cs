@@ -35,8 +35,7 @@ namespace OBVEVIK.Tests
             var t = new Thread(() =>
             {
                 marshal = new Control();
-                marshal.CreateControl();
-                var h = marshal.Handle;
+                var h = marshal.Handle;                                   // created on this thread
                 ready.Set();
                 Application.Run();
             });
@@ -85,10 +84,16 @@ namespace OBVEVIK.Tests
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
-        // True when no thread holds the board (Obvevik's mutex), tried from another thread.
+        // Obvevik's mutex: the thread that holds it has the board.
+        public static Mutex Board
+        {
+            get { return (Mutex)typeof(Obvevik).GetField("mutex_obvevik", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        // True when no thread holds the board, tried from another thread.
         public static bool BoardFree()
         {
-            var m = (Mutex)typeof(Obvevik).GetField("mutex_obvevik", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var m = Board;
             bool free = false;
             var t = new Thread(() => { free = m.WaitOne(0); if (free) m.ReleaseMutex(); });
             t.Start();
