@@ -5,6 +5,8 @@
  * It answers the AT91SAM firmware's commands from memory: 64 KiB of FPGA registers,
  * a 512 KiB SPI DataFlash, the PRE-1 preamp, the radio settings, the LCD text and,
  * with CYREVIA1_BOOTLOADER=1 when the pipes are opened, the bootloader's flash protocol.
+ * The received signal's level is CYREVIA1_SIGNAL (read when the pipes are opened, 100 if unset):
+ * the IIR level register answers it times the PCM1754 digital gain (2^bits 4-7), held to 131071.
  */
 #include <pthread.h>
 #include <stdlib.h>
@@ -18,6 +20,8 @@
 #define FLASH_SIZE 0x80000
 #define FW_SIZE 0x40000
 #define SIGNATURE "ACYREVIA-1  "                 /* 'A': FPGA configured */
+#define LEVEL_REG (40960 + 3036)                 /* Fpga.iir + 3036: 18-bit peak level */
+#define PCM1754_REG 1536                         /* Fpga.pcm1754 */
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int last_error;
@@ -31,6 +35,7 @@ static unsigned int radio_freq;
 static unsigned char radio_item[6][4];
 static const char version[] = "CYREVIA-1 board stand-in V1.00\n";
 static int bootloader;
+static long signal_level = 100;
 
 static unsigned char *in_buf, *reply;            /* bytes from the host, bytes to the host */
 static long in_len, in_cap, reply_len, reply_cap;
@@ -109,11 +114,18 @@ static long command_length(const unsigned char *p, long n)
 static void command(const unsigned char *p, long n)
 {
 	int a, i;
+	long level;
 
 	switch (p[0]) {
 	case 'R':
 		a = le(p + 1, 2);
-		for (i = 0; i < (int)le(p + 3, 2); i++) put_byte(regs[(a + i) & 0xffff]);
+		level = signal_level << ((regs[PCM1754_REG] >> 4) & 0x0f);
+		if (level > 131071) level = 131071;
+		for (i = 0; i < (int)le(p + 3, 2); i++) {
+			int r = (a + i) & 0xffff;
+			if (r >= LEVEL_REG && r < LEVEL_REG + 3) put_byte((int)(level >> ((r - LEVEL_REG) * 8)));
+			else put_byte(regs[r]);
+		}
 		break;
 	case 'W':
 		a = le(p + 1, 2);
@@ -228,6 +240,8 @@ void *CreateFile(const char *name, unsigned access, unsigned share, void *securi
 		if (strcmp(name + sizeof DEVICE_PATH - 1, "\\PIPE01") == 0) {
 			h = PIPE_IN;
 			in_len = reply_len = 0;
+			env = getenv("CYREVIA1_SIGNAL");
+			signal_level = env ? atol(env) : 100;
 			env = getenv("CYREVIA1_BOOTLOADER");
 			bootloader = env && strcmp(env, "1") == 0;
 			if (bootloader) put_byte('X');                      /* start code */

@@ -110,10 +110,11 @@ namespace OBVEVIK.Tests
             });
         }
 
-        [Fact]
-        public void AgcShowsLevelsSuspendsAndStops()
+        // Opens the window with the stand-in receiving `signal` (null: its default, a weak one) and selects AGC.
+        static DemodForm StartAgc(MainForm mf, string signal)
         {
-            var mf = Ui.Run(() => Ui.Main());
+            Environment.SetEnvironmentVariable("CYREVIA1_SIGNAL", signal);
+            Ui.Run(() => Obvevik.Usb.Close());                             // read again when the pipes reopen
             var d = Ui.Run(() =>
             {
                 var f = Open(mf);
@@ -122,31 +123,64 @@ namespace OBVEVIK.Tests
                 return f;
             });
             Ui.Wait(600);
-            Ui.Run(() =>
+            return d;
+        }
+
+        // A level label as a number; each must be finite.
+        static double Level(Form d, string label)
+        {
+            double v = double.Parse(Ui.Run(() => Ui.Find<Label>(d, label).Text).Replace(" dB", ""));
+            Assert.False(double.IsNaN(v) || double.IsInfinity(v), label + " = " + v);
+            return v;
+        }
+
+        static double Levels(Form d)
+        {
+            Level(d, "label_level");
+            Assert.True(Level(d, "label_leveliir") > 1);
+            Level(d, "label_gain2");
+            return Level(d, "label_signal");
+        }
+
+        [Fact]
+        public void AgcFollowsSignalSuspendsAndStops()
+        {
+            var mf = Ui.Run(() => Ui.Main());
+            try
             {
-                Assert.Equal("-24.0 dB", Ui.Find<Label>(d, "label_adlevel").Text);
-                Assert.Equal("1", Ui.Find<Label>(d, "label_level").Text);
-                Assert.Equal("0 dB", Ui.Find<Label>(d, "label_gain1").Text);
-                Assert.EndsWith(" dB", Ui.Find<Label>(d, "label_signal").Text);
-                Assert.NotEqual("0 dB", Ui.Find<Label>(d, "label_signal").Text);
-                Assert.NotEqual("0 dB", Ui.Find<Label>(d, "label_gain2").Text);
-            });
-            Assert.False(Ui.BoardFree());                                  // the AGC thread holds the board
-            Ui.Run(() => Combo(d, "comboBox_freq").Text = "7M");           // suspends it, sets, resumes
-            Ui.Run(() => Assert.Equal(Dds(7e6), Reg(Obvevik.Fpga.dds0, 4)));
-            Ui.Wait(300);
-            Assert.False(Ui.BoardFree());
+                var weak = StartAgc(mf, null);
+                double weakSignal = Levels(weak);
+                Assert.True(Level(weak, "label_gain1") > 0);
+                var agc = Ui.Run(() => Ui.Field<Thread>(weak, "TAgc"));
+                Ui.Run(() => weak.Close());
+                Assert.True(agc.Join(3000));
+                int logged = Ui.Run(() => Ui.Log(mf)).Length;              // closing logs the aborted thread
 
-            Assert.DoesNotContain("e=", Ui.Run(() => Ui.Log(mf)));
-            Ui.Run(() => Ui.Raise(d, "OnDeactivate", EventArgs.Empty));
-            Ui.Wait(500);
-            Assert.True(Ui.BoardFree());                                   // suspended
+                var d = StartAgc(mf, "50000");
+                Assert.True(Levels(d) > weakSignal);
+                Ui.Run(() => Assert.Equal("-24.0 dB", Ui.Find<Label>(d, "label_adlevel").Text));
+                Assert.False(Ui.BoardFree());                              // the AGC thread holds the board
+                Ui.Run(() => Combo(d, "comboBox_freq").Text = "7M");       // suspends it, sets, resumes
+                Ui.Run(() => Assert.Equal(Dds(7e6), Reg(Obvevik.Fpga.dds0, 4)));
+                Ui.Wait(300);
+                Assert.False(Ui.BoardFree());
 
-            var agc = Ui.Run(() => Ui.Field<Thread>(d, "TAgc"));
-            Ui.Run(() => d.Close());
-            Assert.True(agc.Join(3000));
-            Assert.True(Ui.BoardFree());
-            Ui.Run(() => mf.Close());
+                Assert.DoesNotContain("e=", Ui.Run(() => Ui.Log(mf)).Substring(logged));
+                Ui.Run(() => Ui.Raise(d, "OnDeactivate", EventArgs.Empty));
+                Ui.Wait(500);
+                Assert.True(Ui.BoardFree());                               // suspended
+
+                agc = Ui.Run(() => Ui.Field<Thread>(d, "TAgc"));
+                Ui.Run(() => d.Close());
+                Assert.True(agc.Join(3000));
+                Assert.True(Ui.BoardFree());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CYREVIA1_SIGNAL", null);
+                Ui.Run(() => Obvevik.Usb.Close());
+                Ui.Run(() => mf.Close());
+            }
         }
 
         [Fact]
