@@ -7,8 +7,10 @@
  * with CYREVIA1_BOOTLOADER=1 when the pipes are opened, the bootloader's flash protocol.
  * The received signal's level is CYREVIA1_SIGNAL (read when the pipes are opened, 100 if unset):
  * the IIR level register answers it times the PCM1754 digital gain (2^bits 4-7), held to 131071.
+ * The SD card is the image file CYREVIA1_SD (read at each block read; all zeros if unset).
  */
 #include <pthread.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -106,7 +108,7 @@ static long command_length(const unsigned char *p, long n)
 	case 'P': return 8;
 	case '1': return 7;
 	case 'L': return n < 3 ? 3 : 3 + le(p + 1, 2);
-	case 0x44: return 3;
+	case 0x44: return n < 3 ? 3 : 3 + le(p + 1, 2);
 	default: return 1;                                            /* '?', '0', unknown */
 	}
 }
@@ -115,6 +117,7 @@ static void command(const unsigned char *p, long n)
 {
 	int a, i;
 	long level;
+	FILE *f;
 
 	switch (p[0]) {
 	case 'R':
@@ -155,22 +158,28 @@ static void command(const unsigned char *p, long n)
 	case '?':
 		put(version, sizeof version - 1);
 		break;
-	case 0x44:
+	case 0x44:                                                    /* SD block read, block number le(p + 3) */
+		memset(sd_block, 0, sizeof sd_block);
+		if (getenv("CYREVIA1_SD") && (f = fopen(getenv("CYREVIA1_SD"), "rb")) != NULL) {
+			if (fseek(f, le(p + 3, 2) * 512L, SEEK_SET) == 0) fread(sd_block, 1, sizeof sd_block, f);
+			fclose(f);
+		}
 		put(sd_block, sizeof sd_block);
 		break;
 	}
 }
 
-/* bootloader: 512-byte packets 'W' page(2) data, answered by their sum and 'X' */
+/* bootloader: 512-byte packets 'W' page(2) data, answered by their sum and 'X' ('F' past the flash) */
 static void bootloader_packet(const unsigned char *p)
 {
 	int i, sum = 0;
+	long at = le(p + 1, 2) * 128L;
 
 	for (i = 0; i < 512; i++) sum += p[i];
-	memcpy(fw + (le(p + 1, 2) * 128L) % FW_SIZE, p + 3, 128);
+	if (at < FW_SIZE) memcpy(fw + at, p + 3, 128);
 	put_byte(sum & 0xff);
 	put_byte((sum >> 8) & 0xff);
-	put_byte('X');
+	put_byte(at < FW_SIZE ? 'X' : 'F');
 }
 
 static void take(const unsigned char *p, long n)

@@ -56,6 +56,7 @@ namespace OBVEVIK
                 case usb_timeout: m = msg_usb_timeout; break;
                 case usb_readerr: m = msg_usb_readerr; break;
                 case usb_writeerr: m = msg_usb_writeerr; break;
+                case usb_mutex: m = msg_usb_mutex; break;
                 case fpga_err: m = msg_fpga_err; break;
                 case fpga_config: m = msg_fpga_config; break;
                 case at91sam_err: m = msg_at91sam_err; break;

@@ -100,8 +100,8 @@ namespace OBVEVIK
                     break;
                 case 11: // 符号付10進
                     {
-                        int rmask = 1 << nbit;
-                        if (val >= rmask / 2) val -= rmask;
+                        long rmask = 1L << nbit;
+                        if (val >= rmask / 2) val = (int)(val - rmask);
                         s = val.ToString();
                     }
                     break;

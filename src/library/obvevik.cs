@@ -82,7 +82,7 @@ namespace OBVEVIK
 
         public static int SDReadBlock(int block, byte[] RBuf)
         {
-            byte[] cmd_buff = new byte[] {0x44, 2, 0};
+            byte[] cmd_buff = new byte[] {0x44, 2, 0, (byte)block, (byte)(block>>8)};
             int BytesWritten = 0;
             Usb.WritePipe(cmd_buff, cmd_buff.Length, ref BytesWritten);
             int BytesRead = Usb.ReadPipe(RBuf, 512);
@@ -474,6 +474,8 @@ namespace OBVEVIK
                                 mainf.debugprint("\nUsb.Open: Open Device["+index.ToString()+"]="+ strConnectedDevices[index]);
                                 return 0;
                             }
+                            mutex_usb.ReleaseMutex();
+                            mutex_usb.Close();
                         }
                     }
                     error.ErrorMessageBox(-11);
@@ -590,6 +592,7 @@ namespace OBVEVIK
                     }
                     if(pBytesWritten == ulBufferSize)
                     {
+                        pBytesWritten += totalwritebytes;
                         break;
                     }
                     else
@@ -600,6 +603,11 @@ namespace OBVEVIK
                         byte[] RBuf = new byte[65536];
                         mainf.debugprint("\nUsb.WritePipe: ReadBytes=" + (Read(RBuf, 65536)).ToString());
                         mainf.debugprint("\nWritePipe: ulBufferSize=" + (ulBufferSize).ToString() + "  pBytesWritten=" + (pBytesWritten).ToString());
+                        totalwritebytes += pBytesWritten;       // resend only the rest
+                        ulBufferSize -= pBytesWritten;
+                        byte[] rest = new byte[ulBufferSize];
+                        Array.Copy(pBuffer, pBytesWritten, rest, 0, ulBufferSize);
+                        pBuffer = rest;
                     }
                 }
                 return pBytesWritten;				
@@ -719,7 +727,7 @@ namespace OBVEVIK
                 int page = 0;
                 while(fileLen != 0)
                 {
-                    for (int i = 3; i < FLASH_PAGE_SIZE; i++)
+                    for (int i = 3; i < FLASH_PAGE_SIZE+3; i++)
                         cmdbuf[i] = 0;
 
                     int len = (FLASH_PAGE_SIZE < fileLen) 
@@ -766,10 +774,11 @@ namespace OBVEVIK
                     {
                         FileStream fs = new System.IO.FileStream(filename, System.IO.FileMode.Open );
                         mainf.debugprint("\nOpen bin file: " + filename);			
-                        if(program(fs))
+                        bool programmed = program(fs);
+                        if(programmed)
                             mainf.debugprint("\nFlash program finished");
                         fs.Close();
-                        return true;
+                        return programmed;
                     }
                     return false;
                 }
@@ -1037,7 +1046,9 @@ namespace OBVEVIK
     {
         while(true)
         {		
-            if((Read(memcontrol, 1) & 1) == 0)
+            int status = Read(memcontrol, 1);
+            if(status < 0)return status;
+            if((status & 1) == 0)
             {
                 break;
             }

@@ -76,6 +76,8 @@ namespace OBVEVIK.Tests
         {
             string bin = Path.GetTempFileName();
             File.WriteAllBytes(bin, Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray());
+            string big = Path.GetTempFileName();
+            File.WriteAllBytes(big, new byte[0x40000 + 1]);                 // larger than the AT91SAM's flash
             Ui.Run(() =>
             {
                 var mf = Ui.Main();
@@ -85,6 +87,8 @@ namespace OBVEVIK.Tests
                 {
                     Ui.Answer(bin);
                     Ui.Menu(mf, "AT91SAM ファームウェア書込");
+                    Obvevik.Usb.Close();
+                    Assert.False(Obvevik.At91sam.WriteFlash(big));
                 }
                 finally
                 {

@@ -85,6 +85,13 @@ namespace OBVEVIK.Tests
                 Assert.Equal(w, r);
                 Assert.Equal(-2, Obvevik.Fpga.Read(0x1234, 4));            // at most 3 bytes as an int
                 Assert.Equal(-2, Obvevik.Fpga.Write(0x1234, 5, 0));
+                Obvevik.Usb.Close();                                        // the board is gone: no endless wait for ready
+                int ready = 0;
+                var t = new Thread(() => ready = Obvevik.MemoryReadready(new byte[2048])) { IsBackground = true };
+                t.Start();
+                bool returned = t.Join(2000);
+                if (!returned) t.Abort();
+                Assert.True(returned && ready < 0);
                 Obvevik.Close();
                 mf.Close();
             });
@@ -93,6 +100,10 @@ namespace OBVEVIK.Tests
         [Fact]
         public void RadioSettingsAndSdBlock()
         {
+            string sd = System.IO.Path.GetTempFileName();
+            byte[] image = new byte[1024];
+            image[512] = 0x5a;                                              // block 1 differs from block 0
+            System.IO.File.WriteAllBytes(sd, image);
             Ui.Run(() =>
             {
                 var mf = Ui.Main();
@@ -106,7 +117,11 @@ namespace OBVEVIK.Tests
                 Assert.Equal(7100000, freq);
                 Assert.Equal(5, item[2, 3]);
                 Assert.Equal(9, item[5, 0]);
-                Assert.Equal(512, Obvevik.SDReadBlock(0, new byte[512]));
+                byte[] block = new byte[512];
+                System.Environment.SetEnvironmentVariable("CYREVIA1_SD", sd);
+                Assert.Equal(512, Obvevik.SDReadBlock(1, block));
+                System.Environment.SetEnvironmentVariable("CYREVIA1_SD", null);
+                Assert.Equal(0x5a, block[0]);
                 Obvevik.Lcd(System.Text.Encoding.ASCII.GetBytes("7.100MHz"));
                 Obvevik.RadioRead(ref freq, item);                         // still in step after the LCD text
                 Assert.Equal(7100000, freq);
