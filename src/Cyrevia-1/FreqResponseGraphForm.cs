@@ -223,6 +223,7 @@ namespace OBVEVIK
 				}
 			}
 			wavearea = new Rectangle(ax, ay, bx, by);		// area of mesurement
+			if (bgr != null) bgr.Dispose();
 			bitmap.Dispose();
 			bitmap = new Bitmap(grapharea.Width+1, grapharea.Height+1);
 			bgr = Graphics.FromImage(bitmap);
@@ -289,10 +290,10 @@ namespace OBVEVIK
 		{
 			if (logscale)
 			{
-				fstart /= 2;
-				fstop  *= 2;
-				if (fstart < 1) fstart = 1;
-				if (fstop > Obvevik.nyqfreq) fstop = Obvevik.nyqfreq;
+				fstart *= 2;
+				fstop  /= 2;
+				if (fstart > curcursor.freq) fstart /= 2;
+				if (fstop  < curcursor.freq) fstop  *= 2;
 			}
 			else
 			{
@@ -311,10 +312,10 @@ namespace OBVEVIK
 		{
 			if (logscale)
 			{
-				fstart *= 2;
-				fstop  /= 2;
-				if (fstart > curcursor.freq) fstart /= 2;
-				if (fstop  < curcursor.freq) fstop  *= 2;
+				fstart /= 2;
+				fstop  *= 2;
+				if (fstart < 1) fstart = 1;
+				if (fstop > Obvevik.nyqfreq) fstop = Obvevik.nyqfreq;
 			}
 			else
 			{
@@ -398,8 +399,8 @@ namespace OBVEVIK
 			System.Drawing.Font FRGsmallfont  = fnt.FRGsmall;
 			System.Drawing.Font FRGmidfont    = fnt.FRGmid;
 			// draw background
-			bgr.FillRectangle(new SolidBrush(FRGPictBG), grapharea);
-			bgr.FillRectangle(new SolidBrush(FRGGraphBG), wavearea);
+			using (Brush b = new SolidBrush(FRGPictBG)) bgr.FillRectangle(b, grapharea);
+			using (Brush b = new SolidBrush(FRGGraphBG)) bgr.FillRectangle(b, wavearea);
 			int xf;
 			int yf;
 			int yg1,yg2,yg3,yg4;
@@ -565,7 +566,7 @@ namespace OBVEVIK
 				wavearea.Left+10, wavearea.Top + 4);
 			if (level >= 6)
 			{
-				if (level == 7) FRGNameB = new SolidBrush(clr.FRGStrong);
+				if (level == 7) { FRGNameB.Dispose(); FRGNameB = new SolidBrush(clr.FRGStrong); }
 				bgr.DrawString("OVER", FRGnormalfont, FRGNameB,
 					(wavearea.Left+wavearea.Right)/2-50, wavearea.Top);
 			}
@@ -601,7 +602,7 @@ namespace OBVEVIK
 				foreach (FreqResponseGraphWave wav in wavelist)
 				{
 					if (!wav.visible) continue;			// wave visible? no continue
-					if (wav.wave.Count == 0) break;		// data empty check
+					if (wav.wave.Count == 0) continue;	// data empty check
 					scal = (FreqResponseGraphScale)scale[wav.scaleno];
 					Pen pp = (Pen)wav.pen.Clone();
 					Color color = pp.Color;
@@ -646,6 +647,7 @@ namespace OBVEVIK
 						ybefore = ycurrently;
 						firsttime = false;
 					}
+					pp.Dispose();
 				}
 				x.Clear();
 			}
@@ -910,8 +912,10 @@ namespace OBVEVIK
 								if (cur == curcursor) g.DrawString(i.ToString(), fnt.FRGcursor, FRGCursorB,
 									xx-4, y1 - 15);
 							}
+							p.Dispose();
 						}
 					}		// if visible
+					FRGCursorP.Dispose();
 				}			// foreach
 			}
 			catch(Exception e){

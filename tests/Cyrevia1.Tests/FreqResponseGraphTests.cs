@@ -62,6 +62,11 @@ namespace OBVEVIK.Tests
             w.ToCal();
             Assert.Equal(new double[] { 7, 8, 9 }, w.cal.Cast<FreqResponseGraphData>().Select(d => d.data).ToArray());
             Assert.Equal(new double[] { -6, -6, -6, -3, -3, -3, 0, 0, 0 }, Data(w));
+            w.IncNsweep();                                                 // a new sweep counted, no points yet
+            var t = new System.Threading.Thread(w.ToCal) { IsBackground = true };
+            t.Start();
+            Assert.True(t.Join(2000));
+            Assert.Equal(new double[] { 7, 8, 9 }, w.cal.Cast<FreqResponseGraphData>().Select(d => d.data).ToArray());
         }
 
         [Fact]

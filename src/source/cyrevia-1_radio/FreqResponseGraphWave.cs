@@ -178,9 +178,9 @@ namespace OBVEVIK
 			if (cal.Count == 0)
 				return;
 
-			int i = 0;
+			int i = 0, last = 0;
 			double prefreq = ((FreqResponseGraphData)cal[0]).freq;
-			for (int n = nsweep; n > 1; )
+			for (int n = nsweep; n > 1 && i < cal.Count; )
 			for (; i < cal.Count; i++)
 			{
 				double freq = ((FreqResponseGraphData)cal[i]).freq;
@@ -188,12 +188,13 @@ namespace OBVEVIK
 				{
 					n--;
 					prefreq = freq;
+					last = i;
 					break;
 				}
 				prefreq = freq;
 			}
 
-			cal.RemoveRange(0, i);
+			cal.RemoveRange(0, last);
 
 			if (isphase)
 			{
@@ -210,7 +211,7 @@ namespace OBVEVIK
 					else if (v > 180.0)
 						v -= 360.0;
 
-					((FreqResponseGraphData) cal[j]).data = ((FreqResponseGraphData)cal[j-1]).data + v;
+					cal[j] = new FreqResponseGraphData(d.freq, ((FreqResponseGraphData)cal[j-1]).data + v);
 				}
 			}
 
