@@ -142,8 +142,8 @@ namespace OBVEVIK
 					if(SaveFileDialog1.ShowDialog() == DialogResult.OK)
 					{
 						if(SaveFileDialog1.FileName != "")
+						using(StreamWriter stb = new StreamWriter(SaveFileDialog1.FileName))
 						{
-							StreamWriter stb = new StreamWriter(SaveFileDialog1.FileName);
 							StringBuilder sb = new StringBuilder();
 
 							while(f_length > 0)
@@ -228,10 +228,10 @@ namespace OBVEVIK
 
 					string fn = FileSelect("bit");
 					if(fn != "")
+					using(FileStream fs = new FileStream(fn, FileMode.Open))
 					{
-						FileStream fs = new FileStream(fn, FileMode.Open);
 						int f_length = (int)fs.Length;
-						if(DataFlashSize-adrs < f_length) // 残り容量の確認
+						if(DataFlashSize-adrs < f_length+4) // 残り容量の確認
 						{
 							richTextBox1.AppendText("\n空きがありません。");
 							return;
@@ -564,7 +564,7 @@ namespace OBVEVIK
 						di = 0;
 
 
-						if(DataFlashSize-adrs < tx) // 残り容量の確認
+						if(DataFlashSize-adrs < tx+4) // 残り容量の確認
 						{
 							richTextBox1.AppendText("\n空きがありません。");
 							return;
@@ -658,7 +658,7 @@ namespace OBVEVIK
 						di = 0;
 
 
-						if(DataFlashSize-adrs < tl) // 残り容量の確認
+						if(DataFlashSize-adrs < tl+4) // 残り容量の確認
 						{
 							richTextBox1.AppendText("\n空きがありません。");
 							return;
@@ -713,6 +713,7 @@ namespace OBVEVIK
 					PrintStatus();
 					WBuf[0] = 0x60;
 					Obvevik.SpiWR(0, 1, 0, WBuf, RBuf);
+					while((ReadStatus() & 0x01) != 0) {} // 消去完了 (Ready) を待つ
 					ProtectAll();
 				}
 				Obvevik.Close();

@@ -127,7 +127,7 @@ namespace OBVEVIK
                 agcsuspend = true;  // agc suspend
                 int i = 100;
                 while ((!agcsuspended) && (i-- != 0)) Thread.Sleep(10);
-                if (i == 0)
+                if (i < 0)
                 {
                     agcsuspend = false;
                     return;
@@ -144,18 +144,19 @@ namespace OBVEVIK
                 int tune1 = util.ToInt32(comboBox_tune1.Text);
                 int tune2 = util.ToInt32(comboBox_tune2.Text);
                 int tune3 = util.ToInt32(comboBox_tune3.Text);
+                int tune4 = util.ToInt32(comboBox1.Text);
 
                 Obvevik.pcm1754_Write(0x0202); // PCM1754制御ワード送信
 
                 Obvevik.dds(0, fq);	     // DDS設定
-                Obvevik.Preamp(band, preamp, tune1, tune2, tune3, 0, 0);
+                Obvevik.Preamp(band, preamp, tune1, tune2, tune3, tune4, 0);
 
                 if (gain == 0) // AGC ∨ 一定レベル 選択
                 {
                     // AGC
                     Obvevik.Close();
                     agcsuspend = false;   // AGC resume
-                    if (!measuring)
+                    if (!measuring && (TAgc == null || !TAgc.IsAlive))
                     {
                         // AGC
                         TAgc = new Thread(this.Agc);
@@ -196,6 +197,7 @@ namespace OBVEVIK
                     }
                 }
             }
+            else agcsuspend = false;   // AGC resume
 
             setting = false;
         }
@@ -318,13 +320,14 @@ namespace OBVEVIK
                 return;
             }
             mainf.debugprint(ofd.FileName);
+            string[] stext = File.ReadAllLines(ofd.FileName);
             if (measuring)
             {
                 mainf.debugprint("\nDemodForm.Setting: measuring");
                 agcsuspend = true;  // agc suspend
                 int i = 100;
                 while ((!agcsuspended) && (i-- != 0)) Thread.Sleep(10);
-                if (i == 0)
+                if (i < 0)
                 {
                     agcsuspend = false;
                     return;
@@ -332,8 +335,6 @@ namespace OBVEVIK
             }
             if (Obvevik.Open())	        // ハード制御用オブジェクトを開く
             {
-                string[] stext = File.ReadAllLines(ofd.FileName);
-
                 Double[] buf = new Double[8];
                 byte[] bufFir = new byte[1024];
                 int j = 0;
@@ -364,6 +365,7 @@ namespace OBVEVIK
                 Obvevik.Close();
                 if (measuring) agcsuspend = false;   // AGC resume
             }
+            else if (measuring) agcsuspend = false;   // AGC resume
         }
 
         /////////////////////////////////////////////////////////////////////////////////
@@ -410,13 +412,14 @@ namespace OBVEVIK
                 return;
             }
             mainf.debugprint(ofd.FileName);
+            string[] stext = File.ReadAllLines(ofd.FileName);
             if (measuring)
             {
                 mainf.debugprint("\nDemodForm.Setting: measuring");
                 agcsuspend = true;  // agc suspend
                 int i = 100;
                 while ((!agcsuspended) && (i-- != 0)) Thread.Sleep(10);
-                if (i == 0)
+                if (i < 0)
                 {
                     agcsuspend = false;
                     return;
@@ -424,8 +427,6 @@ namespace OBVEVIK
             }
             if (Obvevik.Open())	        // ハード制御用オブジェクトを開く
             {
-                string[] stext = File.ReadAllLines(ofd.FileName);
-
                 double[] dbuf = new double[8];
                 int nstage = 0;
                 byte[] bufIir = new byte[32];
@@ -486,6 +487,7 @@ namespace OBVEVIK
                 Obvevik.Close();
                 if (measuring) agcsuspend = false;   // AGC resume
             }
+            else if (measuring) agcsuspend = false;   // AGC resume
         }
 
         /////////////////////////////////////////////////////////////////////////////////
@@ -658,6 +660,7 @@ namespace OBVEVIK
                         {
                             peak = (peak * 9 + tmplevel) / 10;    // release 平滑
                         }
+                        if (peak < 1) peak = 1;  // ゼロ対策 (対数と割り算のため)
 
                         // AGC
                         if ((peak > 20000) || (peak < 2500))            // レベル大

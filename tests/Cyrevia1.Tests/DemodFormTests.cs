@@ -148,10 +148,16 @@ namespace OBVEVIK.Tests
             var mf = Ui.Run(() => Ui.Main());
             try
             {
+                var none = StartAgc(mf, "0");                              // no signal: the level reads 0
+                Levels(none);
+                var agc = Ui.Run(() => Ui.Field<Thread>(none, "TAgc"));
+                Ui.Run(() => none.Close());
+                Assert.True(agc.Join(3000));
+
                 var weak = StartAgc(mf, null);
                 double weakSignal = Levels(weak);
                 Assert.True(Level(weak, "label_gain1") > 0);
-                var agc = Ui.Run(() => Ui.Field<Thread>(weak, "TAgc"));
+                agc = Ui.Run(() => Ui.Field<Thread>(weak, "TAgc"));
                 Ui.Run(() => weak.Close());
                 Assert.True(agc.Join(3000));
                 int logged = Ui.Run(() => Ui.Log(mf)).Length;              // closing logs the aborted thread
