@@ -118,6 +118,7 @@ static void command(const unsigned char *p, long n)
 	int a, i;
 	long level;
 	FILE *f;
+	const char *sd;
 
 	switch (p[0]) {
 	case 'R':
@@ -160,7 +161,7 @@ static void command(const unsigned char *p, long n)
 		break;
 	case 0x44:                                                    /* SD block read, block number le(p + 3) */
 		memset(sd_block, 0, sizeof sd_block);
-		if (getenv("CYREVIA1_SD") && (f = fopen(getenv("CYREVIA1_SD"), "rb")) != NULL) {
+		if ((sd = getenv("CYREVIA1_SD")) != NULL && (f = fopen(sd, "rb")) != NULL) {
 			if (fseek(f, le(p + 3, 2) * 512L, SEEK_SET) == 0) fread(sd_block, 1, sizeof sd_block, f);
 			fclose(f);
 		}
