@@ -58,7 +58,7 @@ namespace OBVEVIK
         private System.Windows.Forms.CheckBox checkBox_autofreqadj;
         private System.Windows.Forms.Button button_fir;
         private System.Windows.Forms.GroupBox groupBox1;
-        private System.Windows.Forms.ComboBox comboBox1;
+        private System.Windows.Forms.ComboBox comboBox_tune4;
         private System.Windows.Forms.Label label10;
         private System.Windows.Forms.Button button_iir0;
         private System.Windows.Forms.Label label_leveliir;
@@ -66,7 +66,7 @@ namespace OBVEVIK
         private System.Windows.Forms.Label label2;
         private System.Windows.Forms.Label label_gain2;
         private System.Windows.Forms.Label label15;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button button_iir2;
         private System.Windows.Forms.Label label_signal;
         private System.Windows.Forms.Label label16;
         private System.Windows.Forms.Label label_adlevel;
@@ -144,7 +144,7 @@ namespace OBVEVIK
                 int tune1 = util.ToInt32(comboBox_tune1.Text);
                 int tune2 = util.ToInt32(comboBox_tune2.Text);
                 int tune3 = util.ToInt32(comboBox_tune3.Text);
-                int tune4 = util.ToInt32(comboBox1.Text);
+                int tune4 = util.ToInt32(comboBox_tune4.Text);
 
                 Obvevik.pcm1754_Write(0x0202); // PCM1754制御ワード送信
 
@@ -335,7 +335,6 @@ namespace OBVEVIK
             }
             if (Obvevik.Open())	        // ハード制御用オブジェクトを開く
             {
-                Double[] buf = new Double[8];
                 byte[] bufFir = new byte[1024];
                 int j = 0;
                 for (int i = 0; i < stext.Length; i++)
@@ -474,7 +473,7 @@ namespace OBVEVIK
                                 }
                                 nstage++;
                             }
-                            int r = Obvevik.IirWrite(offset, bufIir.Length, bufIir);
+                            Obvevik.IirWrite(offset, bufIir.Length, bufIir);
                             j = 0;
                             offset += bufIir.Length;
                             if (offset > limit) break;   // 2048より先に設定するとサウンドカードの雑音が大きくなる。
@@ -634,14 +633,11 @@ namespace OBVEVIK
 
                         int work = Obvevik.IirRead(3036, 3, buf);
 
-                        int tmplevel;
-                        int ix = 0;
-                        int kx = 2;
-                        for (; kx >= 0; kx--)
+                        int tmplevel = 0;
+                        for (int kx = 2; kx >= 0; kx--)
                         {
-                            ix = (ix << 8) + (int)buf[kx];
+                            tmplevel = (tmplevel << 8) + buf[kx];
                         }
-                        tmplevel = ix;
 
                         if (tmplevel >= 131072)    // 十進数の128x1024
                         {
@@ -669,7 +665,7 @@ namespace OBVEVIK
                             if (shift > adgain) shift = adgain;
                             adgain -= shift;
 
-                            peak = (int)(peak / Math.Pow(2d, (double)shift));	// レベル調整
+                            peak = (int)(peak / Math.Pow(2d, shift));	// レベル調整
                             agcgain = (int)(2560000d / peak);	// AGCゲイン
                         }
                         else if (agcdelay != 0)	    // 高速応答
@@ -742,7 +738,7 @@ namespace OBVEVIK
                         Obvevik.IirWrite(3036, 3, buf);
 
                         // オーバー処理したときの表示
-                        work = Obvevik.Fpga.Read(768, 2) >> 12;
+                        work = Obvevik.Fpga.Read(Obvevik.Fpga.adcif, 2) >> 12;
                         if (work == 7)
                         {
                             wa.stradlevel = "OVER";
@@ -833,9 +829,9 @@ namespace OBVEVIK
             this.checkBox_autofreqadj = new System.Windows.Forms.CheckBox();
             this.button_fir = new System.Windows.Forms.Button();
             this.groupBox1 = new System.Windows.Forms.GroupBox();
-            this.comboBox1 = new System.Windows.Forms.ComboBox();
+            this.comboBox_tune4 = new System.Windows.Forms.ComboBox();
             this.label10 = new System.Windows.Forms.Label();
-            this.button1 = new System.Windows.Forms.Button();
+            this.button_iir2 = new System.Windows.Forms.Button();
             this.button_iir0 = new System.Windows.Forms.Button();
             this.button_iir1 = new System.Windows.Forms.Button();
             this.label_leveliir = new System.Windows.Forms.Label();
@@ -1245,7 +1241,7 @@ namespace OBVEVIK
             this.groupBox1.Controls.Add(this.comboBox_band);
             this.groupBox1.Controls.Add(this.comboBox_tune1);
             this.groupBox1.Controls.Add(this.comboBox_tune2);
-            this.groupBox1.Controls.Add(this.comboBox1);
+            this.groupBox1.Controls.Add(this.comboBox_tune4);
             this.groupBox1.Controls.Add(this.comboBox_tune3);
             this.groupBox1.Controls.Add(this.label13);
             this.groupBox1.Controls.Add(this.label7);
@@ -1260,10 +1256,10 @@ namespace OBVEVIK
             this.groupBox1.TabStop = false;
             this.groupBox1.Text = "PRE-1 設定";
             // 
-            // comboBox1
+            // comboBox_tune4
             // 
-            this.comboBox1.FormattingEnabled = true;
-            this.comboBox1.Items.AddRange(new object[] {
+            this.comboBox_tune4.FormattingEnabled = true;
+            this.comboBox_tune4.Items.AddRange(new object[] {
             "255",
             "250",
             "240",
@@ -1291,12 +1287,12 @@ namespace OBVEVIK
             "20",
             "10",
             "0"});
-            this.comboBox1.Location = new System.Drawing.Point(484, 144);
-            this.comboBox1.MaxDropDownItems = 30;
-            this.comboBox1.Name = "comboBox1";
-            this.comboBox1.Size = new System.Drawing.Size(76, 20);
-            this.comboBox1.TabIndex = 0;
-            this.comboBox1.TextChanged += new System.EventHandler(this.comboBox_tune3_Changed);
+            this.comboBox_tune4.Location = new System.Drawing.Point(484, 144);
+            this.comboBox_tune4.MaxDropDownItems = 30;
+            this.comboBox_tune4.Name = "comboBox_tune4";
+            this.comboBox_tune4.Size = new System.Drawing.Size(76, 20);
+            this.comboBox_tune4.TabIndex = 0;
+            this.comboBox_tune4.TextChanged += new System.EventHandler(this.comboBox_tune3_Changed);
             // 
             // label10
             // 
@@ -1307,17 +1303,17 @@ namespace OBVEVIK
             this.label10.TabIndex = 1;
             this.label10.Text = "Tune4";
             // 
-            // button1
+            // button_iir2
             // 
-            this.button1.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(230)))), ((int)(((byte)(240)))), ((int)(((byte)(230)))));
-            this.button1.Location = new System.Drawing.Point(366, 123);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(116, 23);
-            this.button1.TabIndex = 4;
-            this.button1.Text = "IIR 2,3(SSB)変更";
-            this.button1.UseVisualStyleBackColor = false;
-            this.button1.Visible = false;
-            this.button1.Click += new System.EventHandler(this.button_iir2_Click);
+            this.button_iir2.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(230)))), ((int)(((byte)(240)))), ((int)(((byte)(230)))));
+            this.button_iir2.Location = new System.Drawing.Point(366, 123);
+            this.button_iir2.Name = "button_iir2";
+            this.button_iir2.Size = new System.Drawing.Size(116, 23);
+            this.button_iir2.TabIndex = 4;
+            this.button_iir2.Text = "IIR 2,3(SSB)変更";
+            this.button_iir2.UseVisualStyleBackColor = false;
+            this.button_iir2.Visible = false;
+            this.button_iir2.Click += new System.EventHandler(this.button_iir2_Click);
             // 
             // button_iir0
             // 
@@ -1421,7 +1417,7 @@ namespace OBVEVIK
             this.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(240)))), ((int)(((byte)(240)))), ((int)(((byte)(230)))));
             this.ClientSize = new System.Drawing.Size(602, 343);
             this.Controls.Add(this.groupBox1);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.button_iir2);
             this.Controls.Add(this.button_iir0);
             this.Controls.Add(this.button_iir1);
             this.Controls.Add(this.button_fir);
