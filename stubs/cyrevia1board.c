@@ -108,7 +108,7 @@ static long command_length(const unsigned char *p, long n)
 	case 'P': return 8;
 	case '1': return 7;
 	case 'L': return n < 3 ? 3 : 3 + le(p + 1, 2);
-	case 0x44: return n < 3 ? 3 : 3 + le(p + 1, 2);
+	case 'D': return n < 3 ? 3 : 3 + le(p + 1, 2);
 	default: return 1;                                            /* '?', '0', unknown */
 	}
 }
@@ -159,7 +159,7 @@ static void command(const unsigned char *p, long n)
 	case '?':
 		put(version, sizeof version - 1);
 		break;
-	case 0x44:                                                    /* SD block read, block number le(p + 3) */
+	case 'D':                                                    /* SD block read, block number le(p + 3) */
 		memset(sd_block, 0, sizeof sd_block);
 		if ((sd = getenv("CYREVIA1_SD")) != NULL && (f = fopen(sd, "rb")) != NULL) {
 			if (fseek(f, le(p + 3, 2) * 512L, SEEK_SET) == 0) fread(sd_block, 1, sizeof sd_block, f);

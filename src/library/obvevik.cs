@@ -82,7 +82,7 @@ namespace OBVEVIK
 
         public static int SDReadBlock(int block, byte[] RBuf)
         {
-            byte[] cmd_buff = new byte[] {0x44, 2, 0, (byte)block, (byte)(block>>8)};
+            byte[] cmd_buff = new byte[] {At91sam.debug, 2, 0, (byte)block, (byte)(block>>8)};
             int BytesWritten = 0;
             Usb.WritePipe(cmd_buff, cmd_buff.Length, ref BytesWritten);
             int BytesRead = Usb.ReadPipe(RBuf, 512);
@@ -655,8 +655,7 @@ namespace OBVEVIK
 
             public static string CleanupString(string str)
             {                    
-                string temp = str.Replace("\\", "");	
-                return temp;
+                return str.Replace("\\", "");
             }
 
         }
@@ -877,13 +876,13 @@ namespace OBVEVIK
 
     public static int config()
     {
-        if(!OBVEVIK.Obvevik.mutex_obvevik.WaitOne(TimeSpan.Zero, false))
+        if(!Obvevik.mutex_obvevik.WaitOne(TimeSpan.Zero, false))
         {
             error.ErrorMessageBox(-16);
             mainf.debugprint("\nFpga.config: can't get mutex");
             return -3;
         }
-        OBVEVIK.Obvevik.mutex_obvevik.ReleaseMutex();
+        Obvevik.mutex_obvevik.ReleaseMutex();
         string filepath = bitfileselect();
         return config(filepath);
     }
@@ -938,7 +937,7 @@ namespace OBVEVIK
                     fileLen -= bufLen;
                 }
                 mainf.debugprint("\nFpga.config: FPGA Config finished  "
-                        + ((double)stopWatch.ElapsedTicks / (double)System.Diagnostics.Stopwatch.Frequency * 1000.0).ToString("0.0")
+                        + ((double)stopWatch.ElapsedTicks / Stopwatch.Frequency * 1000.0).ToString("0.0")
                         + " msec");	
                 fs.Close();
                 stopWatch.Stop();
