@@ -433,7 +433,7 @@ namespace OBVEVIK
 								else
 								{
 									double d = Convert.ToDouble(data[0]);
-									int dd = (int)(d * (double)(0x20000)+0.5);
+									int dd = (int)(d * 0x20000+0.5);
 									di = SetBuf(dd, Buf, di);
 									tp--;
 								}
@@ -550,7 +550,7 @@ namespace OBVEVIK
 
 										for(int j=0;j<8;j++)
 										{
-											int dd = (int)(d[j] * (double)(0x1ffff) / 4.0);
+											int dd = (int)(d[j] * 0x1ffff / 4.0);
 											di = SetBuf(dd, Buf, di);
 										}
 										tl = 0;

@@ -73,7 +73,7 @@ namespace OBVEVIK
 		public double fstart    = 0;		
 		public double fstop     = 30000000;
 		public double fstep     = 1;
-		public double ffull     = OBVEVIK.Obvevik.nyqfreq;
+		public double ffull     = Obvevik.nyqfreq;
 		public ArrayList scale = new ArrayList();
 		public int vdiv             = 12;
 		public bool logscale        = false;

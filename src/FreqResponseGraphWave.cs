@@ -172,7 +172,6 @@ namespace OBVEVIK
 
 		public void ToCal()
 		{
-			cal = new ArrayList();
 			cal = (ArrayList) org.Clone();
 	
 			if (cal.Count == 0)
