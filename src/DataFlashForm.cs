@@ -186,7 +186,6 @@ namespace OBVEVIK
 							}
 							richTextBox1.AppendText(sb.ToString());
 							stb.WriteLine(sb.ToString());
-							stb.Close();
 						}
 					}
 				}
@@ -250,7 +249,6 @@ namespace OBVEVIK
 							f_length -= ml;
 							richTextBox1.AppendText("\nwritten = "+ml.ToString() + "  remain = "+f_length.ToString());
 						}
-						fs.Close();
 					}
 				}
 				catch(Exception err)
